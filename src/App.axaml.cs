@@ -32,6 +32,7 @@ public class App : Application
 
             // Handle application shutdown to ensure proper cleanup
             desktop.MainWindow.Closing += OnMainWindowClosing;
+            _ = _mainWindowViewModelInstance.FirmwareVm.InitializeAsync();
             desktop.ShutdownRequested += OnShutdownRequested;
         }
         else if (ApplicationLifetime is ISingleViewApplicationLifetime)

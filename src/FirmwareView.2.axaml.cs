@@ -12,12 +12,13 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using CompiledAvaloniaXaml;
+using cydetra.ViewModels;
 
 namespace cydetra;
 
 public partial class FirmwareView : UserControl
 {
-    private static object BuildFlyoutPresenterTheme(IServiceProvider serviceProvider)
+    private static object CreateWideFlyoutPresenterTheme(IServiceProvider serviceProvider)
     {
         var theme = new ControlTheme { TargetType = typeof(FlyoutPresenter) };
         // Colours are ARGB, so the leading FF makes them fully opaque.
@@ -39,7 +40,7 @@ public partial class FirmwareView : UserControl
         return theme;
     }
 
-    private static object BuildCompactFlyoutTheme(IServiceProvider serviceProvider)
+    private static object CreateConfirmationFlyoutPresenterTheme(IServiceProvider serviceProvider)
     {
         var theme = new ControlTheme { TargetType = typeof(FlyoutPresenter) };
         theme.Add(new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0xFF424245)));
@@ -59,12 +60,11 @@ public partial class FirmwareView : UserControl
         return theme;
     }
 
-    private static object BuildButtonBorder(IServiceProvider serviceProvider)
+    private static Control CreateFlashButtonTemplate(Button button, INameScope? nameScope)
     {
         var border = new Border { Name = "PART_ButtonBorder" };
         // The name scope may be missing. The border is then still built but not registered, and a
         // lookup of PART_ButtonBorder by name finds nothing.
-        var nameScope = serviceProvider?.GetService(typeof(INameScope)) as INameScope;
         nameScope?.Register("PART_ButtonBorder", border);
 
         BindToTemplate(border, Border.BackgroundProperty, TemplatedControl.BackgroundProperty);
@@ -98,7 +98,7 @@ public partial class FirmwareView : UserControl
         target.Bind(property, binding);
     }
 
-    private static object BuildTrimmedTextBlock(IServiceProvider serviceProvider)
+    private static Control CreateDriveItemTemplate(DriveInfoViewModel? drive, INameScope nameScope)
     {
         var textBlock = new TextBlock();
         textBlock.Bind(TextBlock.TextProperty, CreateDriveDisplayTextBinding());
@@ -120,17 +120,17 @@ public partial class FirmwareView : UserControl
         return new CompiledBindingExtension(path);
     }
 
-    private static object BuildFirstSolidBrush(IServiceProvider serviceProvider)
+    private static object CreateCheckBoxCheckBackgroundFillChecked(IServiceProvider serviceProvider)
     {
         return new SolidColorBrush { Color = Color.FromUInt32(0xFF63AB1D) };
     }
 
-    private static object BuildSecondSolidBrush(IServiceProvider serviceProvider)
+    private static object CreateCheckBoxCheckBackgroundFillCheckedPointerOver(IServiceProvider serviceProvider)
     {
         return new SolidColorBrush { Color = Color.FromUInt32(0xFF74C424) };
     }
 
-    private static object BuildThirdSolidBrush(IServiceProvider serviceProvider)
+    private static object CreateCheckBoxCheckBackgroundFillCheckedPressed(IServiceProvider serviceProvider)
     {
         return new SolidColorBrush { Color = Color.FromUInt32(0xFF559417) };
     }
@@ -139,17 +139,17 @@ public partial class FirmwareView : UserControl
     /// Brushes four to six repeat the colours of one to three in the same order; change both
     /// members of each pair together.
     /// </summary>
-    private static object BuildFourthSolidBrush(IServiceProvider serviceProvider)
+    private static object CreateCheckBoxCheckBackgroundStrokeChecked(IServiceProvider serviceProvider)
     {
         return new SolidColorBrush { Color = Color.FromUInt32(0xFF63AB1D) };
     }
 
-    private static object BuildFifthSolidBrush(IServiceProvider serviceProvider)
+    private static object CreateCheckBoxCheckBackgroundStrokeCheckedPointerOver(IServiceProvider serviceProvider)
     {
         return new SolidColorBrush { Color = Color.FromUInt32(0xFF74C424) };
     }
 
-    private static object BuildSixthSolidBrush(IServiceProvider serviceProvider)
+    private static object CreateCheckBoxCheckBackgroundStrokeCheckedPressed(IServiceProvider serviceProvider)
     {
         return new SolidColorBrush { Color = Color.FromUInt32(0xFF559417) };
     }

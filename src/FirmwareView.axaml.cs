@@ -6,15 +6,80 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
+using cydetra.Helpers;
 using cydetra.ViewModels;
 
 namespace cydetra
 {
     public partial class FirmwareView : UserControl
     {
+        public FirmwareView()
+        {
+            BuildLayout(this);
+
+            var driversFlyout = (Flyout)Find<Button>("InstallDriversButton").Flyout!;
+            driversFlyout.Opened += (_, _) => RefreshDriverPanel();
+            Find<Button>("ConfirmInstallDriversButton").Click += async (_, _) =>
+            {
+                driversFlyout.Hide();
+                if (DataContext is FirmwareViewModel vm) await vm.InstallDriversAsync();
+            };
+            Find<Button>("CancelInstallDriversButton").Click += (_, _) => driversFlyout.Hide();
+            Find<Button>("CloseMacDriverPanelButton").Click += (_, _) => driversFlyout.Hide();
+            Find<Button>("CloseLinuxDriverPanelButton").Click += (_, _) => driversFlyout.Hide();
+            Find<Button>("InstallLinuxUdevRuleButton").Click += async (_, _) =>
+            {
+                if (DataContext is FirmwareViewModel vm) await vm.InstallLinuxUdevRuleCommand.ExecuteAsync(null);
+                RefreshDriverPanel();
+            };
+
+            Find<Button>("CopyFirmwareLogButton").Click += async (_, _) =>
+            {
+                var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
+                if (clipboard != null && DataContext is FirmwareViewModel vm) await clipboard.SetTextAsync(vm.OperationLog);
+            };
+            Find<Button>("ClearFirmwareLogButton").Click += (_, _) => (DataContext as FirmwareViewModel)?.ClearLog();
+        }
+
+        private T Find<T>(string name) where T : Control => this.FindControl<T>(name)!;
+
+        /// <summary>Shows only this OS's panel in the drivers flyout, with its current statuses.</summary>
+        private void RefreshDriverPanel()
+        {
+            Find<StackPanel>("WindowsDriverPanel").IsVisible = OperatingSystem.IsWindows();
+            Find<StackPanel>("MacDriverPanel").IsVisible = OperatingSystem.IsMacOS();
+            Find<StackPanel>("LinuxDriverPanel").IsVisible = OperatingSystem.IsLinux();
+
+            bool libusbOk = SystemHealthChecker.IsLibUsbAvailable();
+            if (OperatingSystem.IsLinux())
+            {
+                bool udevOk = SystemHealthChecker.IsLinuxUdevRuleInstalled();
+                SetStatus("LinuxLibusbStatus", libusbOk);
+                SetStatus("LinuxUdevStatus", udevOk);
+                Find<TextBlock>("LinuxUdevDetail").Text = udevOk
+                    ? "The udev rule is installed: devices in USB boot mode can be opened without root."
+                    : "The udev rule is not installed: devices in USB boot mode can only be opened as root.";
+            }
+            else if (OperatingSystem.IsMacOS())
+            {
+                SetStatus("MacLibusbStatus", libusbOk);
+                Find<TextBlock>("MacLibusbDetail").Text = NativeLibUsb.ResolvedLibraryPath != null
+                    ? "Loaded from " + NativeLibUsb.ResolvedLibraryPath
+                    : NativeLibUsb.ResolverDiagnostics ?? "libusb was not found. Install it with: brew install libusb";
+            }
+        }
+
+        private void SetStatus(string indicatorName, bool ok)
+        {
+            var indicator = Find<Ellipse>(indicatorName);
+            indicator.Classes.Set("statusOk", ok);
+            indicator.Classes.Set("statusNotOk", !ok);
+        }
+
         /// <summary>
         /// Builds the whole visual tree in code and registers every named element in one NameScope,
         /// so lookups by name resolve against this view. The scope is attached to the view and

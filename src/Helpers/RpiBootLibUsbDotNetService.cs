@@ -16,6 +16,13 @@ using System.Text;
 
 namespace cydetra.Helpers
 {
+    /// <summary>Which rpiboot_files folder the service serves.</summary>
+    public enum RpiBootPayload
+    {
+        MassStorageGadget,
+        EepromRecovery
+    }
+
     public class RpiBootLibUsbDotNetService : IDisposable
     {
         private readonly ILogger _logger;
@@ -43,6 +50,13 @@ namespace cydetra.Helpers
         // State tracking
         private bool _bootloaderSentForCurrentDevice;
         public bool IsRunning => _isRunning;
+
+        public RpiBootPayload Payload { get; set; }
+        public string? PayloadDirectoryOverride { get; set; }
+        public event Action? FileServerCompleted;
+        public event Action<string, string>? MetadataReceived;
+
+        public static int ProbeUsbBootDevicePid() => throw new NotImplementedException();
 
         // Last device tracking
         private string _lastSerialNumberString = "";

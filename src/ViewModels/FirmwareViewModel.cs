@@ -1,7 +1,6 @@
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LibUsbDotNet.WinUsb;
 using cydetra.Helpers;
 using cydetra.Services;
 using System;
@@ -23,7 +22,7 @@ namespace cydetra.ViewModels
         private readonly IDialogService _dialogService;
         private readonly DiskImageWriterService _diskImageWriterService;
         private readonly ProcessManagerHelper _processManagerHelper;
-        private readonly RpiBootNativeLibUsbService _rpiBootService;
+        private readonly RpiBootLibUsbDotNetService _rpiBootService;
         private readonly DriveDetector _driveDetector;
         private readonly FirmwareFileManager _firmwareFileManager;
         private readonly SystemHealthChecker _systemHealthChecker;
@@ -107,7 +106,7 @@ namespace cydetra.ViewModels
             _dialogService = new AvaloniaDialogService();
             _diskImageWriterService = new DiskImageWriterService(this);
             _processManagerHelper = new ProcessManagerHelper(this);
-            _rpiBootService = new RpiBootNativeLibUsbService(this);
+            _rpiBootService = new RpiBootLibUsbDotNetService(this);
             _driveDetector = new DriveDetector(this);
             _firmwareFileManager = new FirmwareFileManager(this, _fileDialogService);
             _systemHealthChecker = new SystemHealthChecker(this, _processManagerHelper);

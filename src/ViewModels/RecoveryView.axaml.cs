@@ -19,3 +19,14 @@ namespace cydetra.ViewModels
         public override string ToString() => Display;
     }
 }
+
+namespace cydetra.ViewModels
+{
+    public partial class RecoveryView : UserControl
+    {
+        public RecoveryView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -28,7 +28,7 @@ namespace cydetra.ViewModels
 
         private readonly SystemcoreSerialConsole _console = new();
         private readonly StringBuilder _consoleBuilder = new();
-        private readonly RpiBootNativeLibUsbService _recoveryBootService;
+        private readonly RpiBootLibUsbDotNetService _recoveryBootService;
         private readonly StringBuilder _recoveryLogBuilder = new();
 
         private static readonly IBrush ReadyBrush = new SolidColorBrush(Color.Parse("#63ab1d"));
@@ -119,7 +119,7 @@ namespace cydetra.ViewModels
         public RecoveryViewModel(FirmwareViewModel? firmwareVm)
         {
             _firmwareVm = firmwareVm;
-            _recoveryBootService = new RpiBootNativeLibUsbService(this)
+            _recoveryBootService = new RpiBootLibUsbDotNetService(this)
             {
                 Payload = RpiBootPayload.EepromRecovery
             };
@@ -239,7 +239,7 @@ namespace cydetra.ViewModels
             _detectBusy = true;
             try
             {
-                var cm5Pid = await Task.Run(RpiBootNativeLibUsbService.ProbeUsbBootDevicePid);
+                var cm5Pid = await Task.Run(RpiBootLibUsbDotNetService.ProbeUsbBootDevicePid);
                 var ports = await Task.Run(SystemcoreSerialConsole.FindPorts);
                 var systemcorePort = ports.Any(p => p.IsSystemcore);
 

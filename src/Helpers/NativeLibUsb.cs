@@ -212,6 +212,13 @@ namespace cydetra.Helpers
                 }
             }
 
+            // Not beside the program: the system's library, by the same file name.
+            if (NativeLibrary.TryLoad(fileName, out var systemHandle))
+            {
+                ResolvedLibraryPath = fileName;
+                return systemHandle;
+            }
+
             ResolverDiagnostics = diag.ToString();
             // Returning IntPtr.Zero falls back to the default search
             return IntPtr.Zero;

@@ -26,7 +26,9 @@ namespace cydetra.Helpers
     public class RpiBootLibUsbDotNetService : IDisposable
     {
         private readonly ILogger _logger;
-        private readonly string _firmwarePath;
+        /// <summary>The folder the files are served from: the override if set, else the payload's rpiboot_files folder beside the program.</summary>
+        private string FirmwarePath => PayloadDirectoryOverride ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "rpiboot_files",
+            Payload == RpiBootPayload.EepromRecovery ? "recovery5" : "mass-storage-gadget64");
         private CancellationTokenSource? _cts;
         private Task? _usbTask;
         private bool _isRunning;
@@ -56,26 +58,29 @@ namespace cydetra.Helpers
         public event Action? FileServerCompleted;
         public event Action<string, string>? MetadataReceived;
 
-        public static int ProbeUsbBootDevicePid() => throw new NotImplementedException();
+        /// <summary>The product id of the first Raspberry Pi chip in USB boot mode on the bus, or 0.</summary>
+        public static int ProbeUsbBootDevicePid()
+        {
+            using var context = new UsbContext();
+            using var deviceList = context.List();
+            return deviceList.Select(d => d.Info).FirstOrDefault(i => i.VendorId == RpVid && _rpPids.Contains(i.ProductId))?.ProductId ?? 0;
+        }
 
         // Last device tracking
         private string _lastSerialNumberString = "";
         private bool verbose = true;
 
         // Device filtering
-        private readonly int[] _rpPids = { PidBcm2763, PidBcm2764, PidBcm2711, PidBcm2712 };
+        private static readonly int[] _rpPids = { PidBcm2763, PidBcm2764, PidBcm2711, PidBcm2712 };
 
         private int _currentChipType = PidBcm2712; // Default to Pi 5
 
         public RpiBootLibUsbDotNetService(ILogger logger)
         {
             _logger = logger;
-            string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
-            _firmwarePath = Path.Combine(baseDirectory, "rpiboot_files", "mass-storage-gadget64");
-
-            if (!Directory.Exists(_firmwarePath))
+            if (!Directory.Exists(FirmwarePath))
             {
-                _logger.LogError($"[EvdeTra] FATAL: Firmware directory not found: {_firmwarePath}");
+                _logger.LogError($"[EvdeTra] FATAL: Firmware directory not found: {FirmwarePath}");
             }
 
             // A single context serves all device enumeration for the life of the service, and it
@@ -284,6 +289,7 @@ namespace cydetra.Helpers
                         await RunFileServer(deviceHandle, outEp, inEp, token);
 
                         _logger.LogInfo("[EvdeTra] File server completed.");
+                        FileServerCompleted?.Invoke();
                         // Update state
                         lastSerialIndex = currentSerialIndex;
                         lastSerialString = currentSerialString;
@@ -568,7 +574,7 @@ namespace cydetra.Helpers
                 _ => "bootcode.bin"
             };
 
-            byte[]? bootloaderData = BootFileUtils.TryGetFileBytes(bootloaderFileName, _firmwarePath, productId, (pid) => ResolveArchivePrefix(pid, bootloaderFileName), _logger, verbose, "bootfiles.bin", GetEmbeddedBootloader);
+            byte[]? bootloaderData = BootFileUtils.TryGetFileBytes(bootloaderFileName, FirmwarePath, productId, (pid) => ResolveArchivePrefix(pid, bootloaderFileName), _logger, verbose, "bootfiles.bin", GetEmbeddedBootloader);
 
             if (bootloaderData == null)
             {
@@ -728,7 +734,7 @@ namespace cydetra.Helpers
 
         private byte[]? GetFileData(string fileName)
         {
-            byte[]? fileData = BootFileUtils.TryGetFileBytes(fileName, _firmwarePath, _currentChipType, (productId) => ResolveArchivePrefix(productId, fileName), _logger, verbose, "bootfiles.bin");
+            byte[]? fileData = BootFileUtils.TryGetFileBytes(fileName, FirmwarePath, _currentChipType, (productId) => ResolveArchivePrefix(productId, fileName), _logger, verbose, "bootfiles.bin");
 
             if (fileData == null)
             {
@@ -846,6 +852,16 @@ namespace cydetra.Helpers
                         break; // Treat as implicit 'Done' for loop termination
                     }
 
+
+                    // A name of the form *KEY*VALUE carries metadata from the device rather than
+                    // asking for a file. It is answered as a missing file is, and serving goes on.
+                    int metadataSplit = filename.StartsWith('*') ? filename.IndexOf('*', 1) : -1;
+                    if (metadataSplit > 1)
+                    {
+                        MetadataReceived?.Invoke(filename.Substring(1, metadataSplit - 1), filename.Substring(metadataSplit + 1));
+                        if (command == 0) HandleGetFileSize(deviceHandle, "", token, 0);
+                        continue;
+                    }
 
                     switch (command)
                     {

@@ -7,9 +7,11 @@ stubs="$(cd "$(dirname "$0")" && pwd)"
 out="$stubs/.out"
 mkdir -p "$out"
 
-dotnet build "$stubs/../src/cydetra.csproj" -o "$out/app" -p:BaseIntermediateOutputPath="$out/obj/" >"$out/build.log"
+dotnet build "$stubs/../src/cydetra.csproj" -o "$out/app" --artifacts-path "$out/artifacts" >"$out/build.log"
 
 # --- USB boot: the CM5 stand-in (libusb-1.0.so.0) and the placeholder payloads ---
+"$stubs/cm5-standin/build.sh" "$out/cm5" "$out/app"
+export LD_LIBRARY_PATH="$out/cm5${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 
 # --- Find Devices: the camera stand-in ---
 

@@ -181,7 +181,8 @@ namespace LibUsbDotNet.LibUsb
             get
             {
                 var configs = new List<UsbConfigInfo>();
-                for (byte i = 0; i < ReadDeviceDescriptor()[17]; i++)
+                byte count = ReadDeviceDescriptor()[17];
+                for (byte i = 0; i < count; i++)
                 {
                     int error = Native.libusb_get_config_descriptor(_device, i, out IntPtr config);
                     if (error < 0) throw new UsbException((Error)error);

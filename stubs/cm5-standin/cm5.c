@@ -150,9 +150,7 @@ static const char *eeprom_result(char hash[65])
 {
     if (!image) { hash[0] = 0; return "failed"; }
     sha256_hex(image, image_length, hash);
-    int ok = signature && signature_length >= 64 && memcmp(signature, hash, 64) == 0;
-    say("pieeprom.sig %s the image's sha256", ok ? "matches" : "does NOT match");
-    return ok ? "success" : "failed";
+    return signature && signature_length >= 64 && memcmp(signature, hash, 64) == 0 ? "success" : "failed";
 }
 
 /* Fills the next request of the script (4-byte command, 256-byte name) and returns its length. */
@@ -170,6 +168,7 @@ static int next_request(unsigned char *data)
     else if (recovery && step == files_count)
     {
         const char *result = eeprom_result(hash);
+        say("pieeprom.sig %s the image's sha256", strcmp(result, "success") ? "does NOT match" : "matches");
         snprintf(name, sizeof name, "*EEPROM_UPDATE*%s", result);
     }
     else if (recovery && step == files_count + 1)

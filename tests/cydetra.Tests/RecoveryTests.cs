@@ -59,10 +59,11 @@ public class RecoveryTests
     [AvaloniaFact]
     public async Task Console_sends_a_command_to_the_serial_port_and_shows_the_answer_without_escapes()
     {
-        // A shell behind a pseudo-terminal stands for the Systemcore's serial console.
+        // A shell behind a pseudo-terminal stands for the Systemcore's serial console. It runs in
+        // its own session without job control, so it never stops the test's process group.
         var shell = Process.Start(new ProcessStartInfo("python3", new[] { "-c",
             "import os,pty; m,s=pty.openpty(); os.set_inheritable(s,True); print(os.ttyname(s),flush=True); " +
-            "[os.dup2(m,f) for f in (0,1,2)]; os.execvp('sh',['sh'])" }) { RedirectStandardOutput = true })!;
+            "[os.dup2(m,f) for f in (0,1,2)]; os.setsid(); os.execvp('sh',['sh','+m'])" }) { RedirectStandardOutput = true })!;
         using var vm = new RecoveryViewModel();
         try
         {
@@ -78,7 +79,7 @@ public class RecoveryTests
                 Dispatcher.UIThread.RunJobs();
             }
             Assert.Contains("hi there\n", vm.ConsoleOutput);
-            Assert.DoesNotContain("\x1b", vm.ConsoleOutput);
+            Assert.DoesNotContain("\x1b", vm.ConsoleOutput, StringComparison.Ordinal);
             await vm.ToggleConsoleConnectionCommand.ExecuteAsync(null);
         }
         finally

@@ -22,10 +22,7 @@ namespace cydetra.ViewModels
         public string Display => Label;
         public override string ToString() => Display;
     }
-}
 
-namespace cydetra.ViewModels
-{
     /// <summary>
     /// The Bootloader tab. Attaching it starts the view model's detection and detaching it stops
     /// it; F12 pressed anywhere in the window while it is shown counts toward the debug console.

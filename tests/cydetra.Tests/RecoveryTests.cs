@@ -91,11 +91,8 @@ public class RecoveryTests
     [AvaloniaFact]
     public async Task Written_boot_conf_replaces_the_BOOT_ORDER_line_or_appends_one()
     {
+        // The placeholder recovery payload that the test build puts beside this assembly.
         var payload = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "rpiboot_files", "recovery5");
-        Directory.CreateDirectory(payload);
-        File.WriteAllBytes(Path.Combine(payload, "bootcode5.bin"), new byte[16]);
-        File.WriteAllBytes(Path.Combine(payload, "pieeprom.bin"), MakeEepromImage());
-        File.WriteAllText(Path.Combine(payload, "pieeprom.sig"), "");
         try
         {
             using var vm = new RecoveryViewModel { IsCm5InUsbBootMode = true };
@@ -106,7 +103,7 @@ public class RecoveryTests
         }
         finally
         {
-            Directory.Delete(payload, true);
+            File.Delete(Path.Combine(payload, "boot.conf"));
         }
     }
 
@@ -120,21 +117,5 @@ public class RecoveryTests
         var config = EepromImage.ReadBootConfig(File.ReadAllBytes(Path.Combine(sent, "pieeprom.bin")));
         Assert.Equal(File.ReadAllText(Path.Combine(sent, "boot.conf")), config);
         return config;
-    }
-
-    /// <summary>A 512 KB image: a 64 KB read-only section, then the bootconf.txt file section.</summary>
-    private static byte[] MakeEepromImage()
-    {
-        var image = new byte[512 * 1024];
-        Array.Fill(image, (byte)0xff);
-        void U32(int at, uint v) { image[at] = (byte)(v >> 24); image[at + 1] = (byte)(v >> 16); image[at + 2] = (byte)(v >> 8); image[at + 3] = (byte)v; }
-        U32(0, 0x55aaf00f);
-        U32(4, 64 * 1024 - 8);
-        var text = "BOOT_ORDER=0x1\n"u8.ToArray();
-        U32(64 * 1024, 0x55aaf11f);
-        U32(64 * 1024 + 4, (uint)(text.Length + 16));
-        "bootconf.txt"u8.CopyTo(image.AsSpan(64 * 1024 + 8));
-        text.CopyTo(image, 64 * 1024 + 24);
-        return image;
     }
 }

@@ -126,7 +126,7 @@ public class FlashOsTests : IDisposable
     {
         const string rulePath = "/etc/udev/rules.d/60-cydetra-usbboot.rules";
         byte[]? saved = File.Exists(rulePath) ? File.ReadAllBytes(rulePath) : null;
-        File.Delete(rulePath);
+        if (saved != null) File.Delete(rulePath);
         try
         {
             using var vm = new FirmwareViewModel();
@@ -154,7 +154,7 @@ public class FlashOsTests : IDisposable
         }
         finally
         {
-            if (saved != null) File.WriteAllBytes(rulePath, saved); else File.Delete(rulePath);
+            if (saved != null) File.WriteAllBytes(rulePath, saved); else if (File.Exists(rulePath)) File.Delete(rulePath);
         }
     }
 

@@ -12,6 +12,7 @@ dotnet build "$stubs/../src/cydetra.csproj" -o "$out/app" --artifacts-path "$out
 # --- USB boot: the CM5 stand-in (libusb-1.0.so.0) and the placeholder payloads ---
 "$stubs/cm5-standin/build.sh" "$out/cm5" "$out/app"
 export LD_LIBRARY_PATH="$out/cm5${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+echo "CM5 stand-in: after a boot it stays off USB boot; to power-cycle it: touch $out/cm5/power-cycle" >&2
 
 # --- Find Devices: the camera stand-in ---
 # One V1-only camera and one that answers V1 and V2, on loopback; the program probes only there.

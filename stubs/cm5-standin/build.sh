@@ -5,5 +5,5 @@
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 mkdir -p "$1"
-gcc -shared -fPIC -O2 -Wall -o "$1/libusb-1.0.so.0" "$here/cm5.c" -lpthread
+gcc -shared -fPIC -O2 -Wall -o "$1/libusb-1.0.so.0" "$here/cm5.c" -lpthread -ldl
 if [ $# -ge 2 ]; then python3 "$here/make-payloads.py" "$2/rpiboot_files"; fi

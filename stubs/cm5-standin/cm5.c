@@ -10,22 +10,23 @@
  *    and drops off the bus. Recovery: asks for pieeprom.sig and pieeprom.bin, checks the
  *    signature's sha256 against the image, reports *EEPROM_UPDATE*success (or failed), its
  *    serial and the image's hash as metadata, and sends Done.
- *  - A few seconds after a Done it is back in ROM stage, as a power-cycled module would be.
+ *  - After a Done it stays off the bus, as a real module does, until it is power-cycled. A file
+ *    named power-cycle in the folder that holds this library asks for that: the stand-in removes
+ *    it and is back in ROM stage. It starts in ROM stage.
  * Every step is printed to stderr. It is not part of the program.
  */
+#include <dlfcn.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
-#include <time.h>
 #include <unistd.h>
 
 #define ERROR_INVALID_PARAM -2
 #define ERROR_NO_DEVICE -4
 #define ERROR_TIMEOUT -7
 #define ERROR_PIPE -9
-#define BACK_AFTER_DONE_SECONDS 3.0
 
 struct libusb_device { int refs; int generation; };
 struct libusb_device_handle { struct libusb_device *dev; };
@@ -43,7 +44,6 @@ enum stage { ROM, SERVER, GONE };
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static enum stage stage = ROM;
 static int generation = 1;
-static double back_at;
 static const char *rom_serial = "5c3a91e2";
 
 static int recovery;              /* the script the bootcode picked */
@@ -106,11 +106,17 @@ static void sha256_hex(const unsigned char *data, size_t length, char out[65])
 }
 
 /* --- device state --- */
-static double now(void)
+/* The file that asks for a power-cycle: power-cycle, beside this library. */
+static const char *power_cycle_path(void)
 {
-    struct timespec t;
-    clock_gettime(CLOCK_MONOTONIC, &t);
-    return t.tv_sec + t.tv_nsec / 1e9;
+    static char path[4096];
+    Dl_info info;
+    if (!path[0] && dladdr((void *)power_cycle_path, &info))
+    {
+        const char *slash = strrchr(info.dli_fname, '/');
+        snprintf(path, sizeof path, "%.*s/power-cycle", slash ? (int)(slash - info.dli_fname) : 1, slash ? info.dli_fname : ".");
+    }
+    return path;
 }
 
 static void enumerate(enum stage next)
@@ -124,9 +130,9 @@ static void enumerate(enum stage next)
 /* Called with the lock held: true while the device is on the bus. */
 static int present(void)
 {
-    if (stage == GONE && now() >= back_at)
+    if (unlink(power_cycle_path()) == 0)
     {
-        say("power-cycled: back in USB boot mode");
+        say("power-cycled on request (%s): back in USB boot mode", power_cycle_path());
         enumerate(ROM);
     }
     return stage != GONE;
@@ -205,7 +211,6 @@ static void size_reply(unsigned size)
     {
         say("Done: %s", recovery ? "rebooting" : "the eMMC is now a USB drive; off the bus");
         stage = GONE;
-        back_at = now() + BACK_AFTER_DONE_SECONDS;
     }
     else
         step++;

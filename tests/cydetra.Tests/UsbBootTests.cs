@@ -23,6 +23,9 @@ public class UsbBootTests
             Assert.True(DateTime.UtcNow < end, "timed out");
     }
 
+    /// <summary>Asks the CM5 stand-in for a power-cycle, so that it is back in USB boot mode (ROM stage).</summary>
+    private static void PowerCycleCm5() => File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "power-cycle"), "");
+
     private sealed class ListLogger : ILogger
     {
         public List<string> Lines { get; } = new();
@@ -37,6 +40,7 @@ public class UsbBootTests
     [AvaloniaFact]
     public async Task Flash_OS_loop_sends_the_bootcode_and_serves_the_gadget_files()
     {
+        PowerCycleCm5();
         using var vm = new FirmwareViewModel();
         await vm.RunRpiBootToExposeDriveAsync();
         await WaitFor(() => vm.OperationLog.Contains("Second stage boot server finished (Done command)"));
@@ -49,6 +53,7 @@ public class UsbBootTests
     [AvaloniaFact]
     public async Task Write_Bootloader_sends_the_chosen_boot_order_and_shows_the_CM5_result()
     {
+        PowerCycleCm5();
         using var vm = new RecoveryViewModel();
         vm.OnTabShown();
         await WaitFor(() => vm.CanWriteBootloader);
@@ -84,6 +89,7 @@ public class UsbBootTests
         };
         service.MetadataReceived += (key, value) => metadata.Add((key, value));
         service.FileServerCompleted += () => completed.TrySetResult();
+        PowerCycleCm5();
         service.Start(_ => { });
         await completed.Task.WaitAsync(TimeSpan.FromSeconds(30));
         service.Stop();

@@ -1,9 +1,12 @@
 #!/usr/bin/env bash
-# Stand-in for a Systemcore's eMMC drive (this machine has no USB bus); not part of the program.
+# Stand-in for a Systemcore's eMMC drive and serial console (this machine has no USB bus); not part of the program.
 # Run as root. In a private mount namespace it gives the machine a fake sysfs entry, /sys/block/sdz,
 # an 8 GB block device behind a USB device 0a5c:0104 (the Systemcore gadget), and binds a sparse
-# file, stubs/.out/systemcore-emmc.img, over /dev/sdz. Then it runs stubs/start-with-standins.sh
-# inside that namespace. Nothing outside the namespace changes; the backing file stays after exit.
+# file, stubs/.out/systemcore-emmc.img, over /dev/sdz. The same USB device brings the gadget's
+# serial console: /sys/class/tty/ttyACM0, and /dev/ttyACM0 as a pseudo-terminal with a shell
+# behind it (socat), standing for the module's console. Then it runs stubs/start-with-standins.sh
+# inside that namespace, with the modem-line stand-in (stubs/serial-modem-lines) preloaded, since a
+# pseudo-terminal has no DTR/RTS. Nothing outside the namespace changes; the backing file stays.
 set -euo pipefail
 stubs="$(cd "$(dirname "$0")" && pwd)"
 name=sdz
@@ -50,6 +53,8 @@ for entry in "$fake"/olddev/* "$fake"/olddev/.[!.]*; do
     cp -P "$entry" "$target"
   elif [ -d "$entry" ]; then
     mkdir "$target" && mount --rbind "$entry" "$target"
+  elif [ "$target" = /dev/ptmx ]; then
+    ln -s pts/ptmx "$target" # a bind-mounted ptmx can't find its pts folder, so no pty would open
   else
     touch "$target" && mount --bind "$entry" "$target"
   fi
@@ -61,5 +66,21 @@ truncate -s $((sectors * 512)) "$backing"
 touch "/dev/$name"
 mount --bind "$backing" "/dev/$name"
 echo "Systemcore drive stand-in: /dev/$name is $backing" >&2
+
+# The serial console: ttyACM0 under the same USB device; /sys/class/tty keeps the machine's own.
+tty="$usb/9-1:1.2/tty/ttyACM0"
+mkdir -p "$tty" "$fake/tty"
+for link in /sys/class/tty/*; do
+  ln -s "$(readlink -f "$link")" "$fake/tty/$(basename "$link")"
+done
+ln -s "$tty" "$fake/tty/ttyACM0"
+mount --bind "$fake/tty" /sys/class/tty
+socat PTY,link=/dev/ttyACM0,rawer EXEC:"bash -i",pty,setsid,ctty,stderr,sane 2>"$stubs/.out/console.log" &
+console=$!
+# exec below keeps this shell's process id, so this stops the console when the program exits.
+(tail --pid=$$ -f /dev/null; kill "$console") &
+gcc -shared -fPIC -o "$stubs/.out/modemlines.so" "$stubs/serial-modem-lines/modemlines.c" -ldl
+export LD_PRELOAD="$stubs/.out/modemlines.so"
+echo "Systemcore serial console stand-in: /dev/ttyACM0, a shell behind a pseudo-terminal" >&2
 
 exec bash "$stubs/start-with-standins.sh" "$@"

@@ -1,10 +1,11 @@
 /*
  * Stand-in for a serial device's modem lines (not part of the program; see the README).
  *
- * The tests let a shell behind a pseudo-terminal stand for the Systemcore's serial console. A
- * pseudo-terminal has no DTR or RTS line, so the ioctl calls System.IO.Ports makes to raise
- * them fail there with ENOTTY. Preloaded into the test host (LD_PRELOAD, see
- * tests/cydetra.Tests/test.runsettings), this answers those calls as a serial port with every
+ * The tests and stubs/systemcore-drive-standin.sh let a shell behind a pseudo-terminal stand for
+ * the Systemcore's serial console. A pseudo-terminal has no DTR or RTS line, so the ioctl calls
+ * System.IO.Ports makes to raise them fail there with ENOTTY. Preloaded into the test host
+ * (LD_PRELOAD, see tests/cydetra.Tests/test.runsettings) and into the program that
+ * stubs/systemcore-drive-standin.sh starts, this answers those calls as a serial port with every
  * line up would. Every other call, and every call that works, passes through unchanged.
  */
 #define _GNU_SOURCE

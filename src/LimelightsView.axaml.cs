@@ -165,9 +165,6 @@ namespace cydetra
             }
         }
 
-        /// <summary>
-        /// Exceptions from DiscoverLimelightsAsync are not caught in this async void handler.
-        /// </summary>
         private async void FindLimelightsButton_Click(object? sender, RoutedEventArgs e)
         {
             DiscoveredLimelights.Clear();
@@ -178,8 +175,15 @@ namespace cydetra
             // Hands control back to the dispatcher first, so the posted clear and start message
             // run before discovery begins.
             await Task.Yield();
-            await _discoveryService.DiscoverLimelightsAsync();
-            AppendToLog("Discovery process running. Listening for responses...");
+            try
+            {
+                await _discoveryService.DiscoverLimelightsAsync();
+                AppendToLog("Discovery process running. Listening for responses...");
+            }
+            catch (Exception ex)
+            {
+                AppendToLog($"Discovery failed: {ex.Message}");
+            }
         }
 
         // Event handler for device row tap
@@ -272,7 +276,7 @@ namespace cydetra
                     // search.
                     _logTextBox.Text += message + System.Environment.NewLine;
                     // Find the ScrollViewer in the visual tree
-                    var scrollViewer = _logTextBox.GetVisualChildren().OfType<ScrollViewer>().FirstOrDefault();
+                    var scrollViewer = _logTextBox.GetVisualDescendants().OfType<ScrollViewer>().FirstOrDefault();
                     scrollViewer?.ScrollToEnd();
                 }
             });

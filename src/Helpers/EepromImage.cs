@@ -202,7 +202,8 @@ namespace cydetra.Helpers
             var sections = Parse(image);
             var (dstOffset, _, dstIsLast, nextOffset) =
                 FindFile(sections, image.Length, dstFilename, READ_ONLY_SIZE, READ_ONLY_SIZE + PARTITION_SIZE);
-            int updateLen = src.Length + FILE_HDR_LEN;
+            // The data starts 4 + FILE_HDR_LEN bytes past the section, as in ReadBootConfig.
+            int updateLen = src.Length + 4 + FILE_HDR_LEN;
 
             if (dstOffset < 0)
                 throw new InvalidOperationException("Update target " + dstFilename + " not found in EEPROM image.");

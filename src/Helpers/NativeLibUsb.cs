@@ -32,7 +32,7 @@ namespace cydetra.Helpers
 
 
         // --- Structs ---
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         public struct libusb_config_descriptor
         {
             /// <summary>

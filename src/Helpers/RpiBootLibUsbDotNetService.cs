@@ -225,13 +225,14 @@ namespace cydetra.Helpers
                             }
                         }
 
-                        // The cloned device was never opened here, so nothing needs releasing, and
-                        // the loop simply rescans.
+                        // The cloned device was never opened, so only its reference is released
+                        // before the loop rescans.
+                        targetDevice.Dispose();
                         continue; // Try again
                     }
 
                     // Track current device state
-                    byte currentSerialIndex = 3;
+                    byte currentSerialIndex = targetDevice.Info.SerialNumberIndex;
                     string currentSerialString = targetDevice.Info.SerialNumber ?? "";
 
                     if (verbose)
@@ -413,9 +414,9 @@ namespace cydetra.Helpers
                 if (device != null)
                 {
                     var deviceInfo = device.Info;
-                    // This must stay equal to the index used in UsbProcessingLoop. Otherwise
-                    // non-BCM2712 chips would always look changed.
-                    byte currentSerialIndex = 3; // Compatibility with the BCM2835 Logic
+                    // The descriptor's serial number index, as in UsbProcessingLoop: it changes
+                    // when a non-BCM2712 chip moves from the ROM to the bootcode stage.
+                    byte currentSerialIndex = deviceInfo.SerialNumberIndex;
                     string currentSerialString = deviceInfo.SerialNumber ?? "";
 
                     // Check if this is a different device state
@@ -593,7 +594,7 @@ namespace cydetra.Helpers
             // For example, 52,000 bytes (0xCB20) gives wValue 0xCB20 and wIndex 0. Lengths of 32
             // KiB or more set the sign bit of the short, but the bit pattern stays the same.
             var bootSetupPacket = new UsbSetupPacket(
-                0xC0, // RPIBOOT_VENDOR_IN
+                0x40, // RPIBOOT_VENDOR_OUT
                 0x00, // RPIBOOT_VENDOR_CMD_BOOT
                 (short)(bootloaderData.Length & 0xFFFF),
                 (short)((bootloaderData.Length >> 16) & 0xFFFF),
@@ -976,6 +977,7 @@ namespace cydetra.Helpers
             if (fileData == null)
             {
                 if (verbose) _logger.LogInfo($"[EvdeTra] ReadFile: File '{fileName}' not found. Sending 0 bytes.");
+                HandleGetFileSize(deviceHandle, "", token, 0);
                 return;
             }
 
@@ -1029,23 +1031,27 @@ namespace cydetra.Helpers
         {
             _cts?.Dispose();
             _cts = null;
-            // Only a finished task is disposed. One still running after the stop timeout is just
-            // dropped.
+            // Only a finished task is disposed. One still running after the stop timeout is kept,
+            // so Dispose can leave the USB context to it until it ends.
             if (_usbTask != null && (_usbTask.IsCompleted || _usbTask.IsFaulted || _usbTask.IsCanceled))
             {
                 try { _usbTask.Dispose(); } catch { /* Ignore */ }
+                _usbTask = null;
             }
-            _usbTask = null;
         }
 
         /// <summary>
         /// Stops the worker before disposing the USB context, because FindRaspberryPiDevice uses
-        /// the context.
+        /// the context. A worker still in a transfer after Stop's wait gets the context disposed
+        /// when it ends.
         /// </summary>
         public void Dispose()
         {
             Stop();
-            _context?.Dispose();
+            if (_usbTask != null)
+                _usbTask.ContinueWith(_ => _context?.Dispose());
+            else
+                _context?.Dispose();
             GC.SuppressFinalize(this);
         }
     }

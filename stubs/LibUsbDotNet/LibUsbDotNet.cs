@@ -116,12 +116,14 @@ namespace LibUsbDotNet.LibUsb
     public class UsbDeviceInfo
     {
         private readonly Lazy<string?> _serialNumber;
-        internal UsbDeviceInfo(int vendorId, int productId, Lazy<string?> serialNumber)
+        internal UsbDeviceInfo(int vendorId, int productId, byte serialNumberIndex, Lazy<string?> serialNumber)
         {
-            VendorId = vendorId; ProductId = productId; _serialNumber = serialNumber;
+            VendorId = vendorId; ProductId = productId; SerialNumberIndex = serialNumberIndex; _serialNumber = serialNumber;
         }
         public int VendorId { get; }
         public int ProductId { get; }
+        /// <summary>The device descriptor's iSerialNumber: the index of its serial number string, 0 when it has none.</summary>
+        public byte SerialNumberIndex { get; }
         /// <summary>Read from the device on first use (it is opened briefly); null when it has none or cannot be opened.</summary>
         public string? SerialNumber => _serialNumber.Value;
     }
@@ -148,7 +150,7 @@ namespace LibUsbDotNet.LibUsb
             var descriptor = ReadDeviceDescriptor();
             IntPtr device = _device;
             byte serialIndex = descriptor[16];
-            return new UsbDeviceInfo(BitConverter.ToUInt16(descriptor, 8), BitConverter.ToUInt16(descriptor, 10),
+            return new UsbDeviceInfo(BitConverter.ToUInt16(descriptor, 8), BitConverter.ToUInt16(descriptor, 10), serialIndex,
                 new Lazy<string?>(() => serialIndex == 0 ? null : ReadString(device, serialIndex)));
         }
 

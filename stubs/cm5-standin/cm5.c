@@ -4,15 +4,17 @@
  * place of the system's (LD_LIBRARY_PATH, or beside the test assembly), it exports the libusb
  * calls that stubs/LibUsbDotNet and src/Helpers/NativeLibUsb.cs make and acts as one device,
  * 0a5c:2712, a CM5 in USB boot mode:
- *  - ROM stage (serial string not "0"): takes the bootcode (control transfer with its size, bulk
- *    data, then a 4-byte status 0) and re-enumerates with serial "0".
+ *  - ROM stage (serial string not "0"): takes the bootcode (vendor OUT control transfer with its
+ *    size, bulk data, then a 4-byte status 0) and re-enumerates with serial "0".
  *  - The bootcode picks the script. Mass-storage gadget: asks for a few gadget files, sends Done
  *    and drops off the bus. Recovery: asks for pieeprom.sig and pieeprom.bin, checks the
  *    signature's sha256 against the image, reports *EEPROM_UPDATE*success (or failed), its
  *    serial and the image's hash as metadata, and sends Done.
  *  - After a Done it stays off the bus, as a real module does, until it is power-cycled. A file
  *    named power-cycle in the folder that holds this library asks for that: the stand-in removes
- *    it and is back in ROM stage. It starts in ROM stage.
+ *    it and is back in ROM stage. It starts in ROM stage. A file that holds another chip's product
+ *    id in hex (2711, 2764 or 2763) brings it back as that chip instead, whose stage shows in the
+ *    descriptor's serial number index (3 in ROM stage, 1 in file server stage).
  * Every step is printed to stderr. It is not part of the program.
  */
 #include <dlfcn.h>
@@ -45,6 +47,7 @@ static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static enum stage stage = ROM;
 static int generation = 1;
 static const char *rom_serial = "5c3a91e2";
+static unsigned pid = 0x2712;
 
 static int recovery;              /* the script the bootcode picked */
 static int step, reading;         /* position in the script; 1 when the ReadFile of a step is next */
@@ -124,12 +127,18 @@ static void enumerate(enum stage next)
     stage = next;
     generation++;
     step = reading = awaiting_reply = 0;
-    say("on the bus as 0a5c:2712, serial \"%s\" (%s stage)", next == ROM ? rom_serial : "0", next == ROM ? "ROM" : "file server");
+    say("on the bus as 0a5c:%04x, serial \"%s\" (%s stage)", pid, next == ROM ? rom_serial : "0", next == ROM ? "ROM" : "file server");
 }
 
 /* Called with the lock held: true while the device is on the bus. */
 static int present(void)
 {
+    FILE *request = fopen(power_cycle_path(), "r");
+    if (request)
+    {
+        if (fscanf(request, "%x", &pid) != 1) pid = 0x2712;
+        fclose(request);
+    }
     if (unlink(power_cycle_path()) == 0)
     {
         say("power-cycled on request (%s): back in USB boot mode", power_cycle_path());
@@ -303,6 +312,9 @@ int libusb_get_device_descriptor(struct libusb_device *dev, unsigned char *descr
 {
     static const unsigned char cm5[18] = { 18, 1, 0x00, 0x02, 0, 0, 0, 64, 0x5c, 0x0a, 0x12, 0x27, 0x00, 0x00, 1, 2, 3, 1 };
     memcpy(descriptor, cm5, sizeof cm5);
+    descriptor[10] = pid & 0xff;
+    descriptor[11] = pid >> 8;
+    if (pid != 0x2712 && stage != ROM) descriptor[16] = 1;
     return 0;
 }
 
@@ -378,7 +390,7 @@ int libusb_control_transfer(struct libusb_device_handle *handle, uint8_t request
     pthread_mutex_lock(&lock);
     if (gone(handle))
         result = ERROR_NO_DEVICE;
-    else if (stage == ROM && request_type == 0xc0 && length == 0)
+    else if (stage == ROM && request_type == 0x40 && length == 0)
     {
         say("ROM: bootcode of %u bytes announced", size);
         receive_start(size);

@@ -77,6 +77,18 @@ public class DiscoveryTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public void Round_that_fails_is_logged()
+    {
+        // A mistyped address: the round fails before any probe is sent.
+        Environment.SetEnvironmentVariable("DISCOVERY_ADDRESS", "127.0.0.300");
+        var (window, view) = Open();
+        var log = view.FindControl<TextBox>("LogAreaTextBox")!;
+        Click(view);
+        WaitFor(() => log.Text!.Contains("Discovery failed: "));
+        window.Close();
+    }
+
     private static (Window, LimelightsView) Open()
     {
         var view = new LimelightsView();

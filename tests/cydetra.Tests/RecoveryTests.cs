@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -105,6 +106,18 @@ public class RecoveryTests
         {
             File.Delete(Path.Combine(payload, "boot.conf"));
         }
+    }
+
+    [Fact]
+    public void Boot_config_may_fill_its_block_up_to_the_next_section_but_not_into_it()
+    {
+        var image = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "rpiboot_files", "recovery5", "pieeprom.bin"));
+        // A section right after the 4 KB block that holds bootconf.txt (at 64 KB, its data 24 bytes in).
+        BinaryPrimitives.WriteUInt32BigEndian(image.AsSpan(68 * 1024), 0x55aaf00f);
+        BinaryPrimitives.WriteUInt32BigEndian(image.AsSpan(68 * 1024 + 4), 0);
+        var fits = new string('#', 4096 - 24);
+        Assert.Equal(fits, EepromImage.ReadBootConfig(EepromImage.WithBootConfig(image, fits)));
+        Assert.Throws<InvalidOperationException>(() => EepromImage.WithBootConfig(image, fits + "#"));
     }
 
     /// <summary>Writes with the given boot.conf template; returns the boot.conf inside the EEPROM image sent.</summary>

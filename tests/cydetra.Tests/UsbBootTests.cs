@@ -72,6 +72,26 @@ public class UsbBootTests
     }
 
     [Fact]
+    public async Task Older_chip_is_staged_by_its_serial_number_index_and_served_after_one_bootcode()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        foreach (var name in new[] { "bootcode4.bin", "config.txt", "boot.img", "cmdline.txt" })
+            File.WriteAllText(Path.Combine(dir, name), "placeholder " + name);
+        var logger = new ListLogger();
+        var completed = new TaskCompletionSource();
+        using var service = new RpiBootLibUsbDotNetService(logger) { PayloadDirectoryOverride = dir };
+        service.FileServerCompleted += () => completed.TrySetResult();
+        // The CM5 stand-in comes back from its power-cycle as a BCM2711.
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "power-cycle"), "2711");
+        service.Start(_ => { });
+        await completed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        service.Stop();
+
+        Assert.Single(logger.Lines, line => line.Contains("Sending 'bootcode4.bin'"));
+        Assert.Contains(logger.Lines, line => line.Contains("ReadFile: Sending file 'boot.img'"));
+    }
+
+    [Fact]
     public async Task Device_metadata_is_split_into_names_and_values_and_a_bad_signature_is_a_failure()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;

@@ -138,9 +138,7 @@ static int present(void)
     {
         if (fscanf(request, "%x", &pid) != 1) pid = 0x2712;
         fclose(request);
-    }
-    if (unlink(power_cycle_path()) == 0)
-    {
+        unlink(power_cycle_path());
         say("power-cycled on request (%s): back in USB boot mode", power_cycle_path());
         enumerate(ROM);
     }

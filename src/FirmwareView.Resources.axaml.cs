@@ -136,8 +136,8 @@ public partial class FirmwareView : UserControl
     }
 
     /// <summary>
-    /// Brushes four to six repeat the colours of one to three in the same order; change both
-    /// members of each pair together.
+    /// The three stroke brushes repeat the colours of the three fill brushes in the same order;
+    /// change both members of each pair together.
     /// </summary>
     private static object CreateCheckBoxCheckBackgroundStrokeChecked(IServiceProvider serviceProvider)
     {

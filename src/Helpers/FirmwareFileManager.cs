@@ -1,4 +1,3 @@
-// Path: ./Helpers/FirmwareFileManager.cs
 using System;
 using System.IO;
 using System.IO.Compression;

@@ -1,4 +1,3 @@
-// Path: ./Helpers/NativeLibUsb.cs
 using System;
 using System.Runtime.InteropServices;
 using System.IO;

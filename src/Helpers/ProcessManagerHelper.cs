@@ -1,4 +1,3 @@
-// Path: ./Helpers/ProcessManagerHelper.cs
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

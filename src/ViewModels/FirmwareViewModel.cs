@@ -193,15 +193,15 @@ namespace cydetra.ViewModels
                 var cultureInfo = System.Globalization.CultureInfo.CurrentCulture;
                 var uiCulture = System.Globalization.CultureInfo.CurrentUICulture;
                 string culture = cultureInfo?.DisplayName ?? "Unknown";
-                string cultureIcon = cultureInfo?.Name ?? "Unknown";
+                string cultureName = cultureInfo?.Name ?? "Unknown";
                 string uiCultureDisplay = uiCulture?.DisplayName ?? "Unknown";
-                string uiCultureIcon = uiCulture?.Name ?? "Unknown";
+                string uiCultureName = uiCulture?.Name ?? "Unknown";
 
                 LogInfo("===== Flash Session Diagnostics =====");
                 LogInfo("App Version: " + appVersion);
                 LogInfo("OS: " + osDescription);
                 LogInfo($"Framework: {framework} (CLR {clrVersion})");
-                LogInfo($"{culture} ({cultureIcon}) | UI: {uiCultureDisplay} ({uiCultureIcon})");
+                LogInfo($"{culture} ({cultureName}) | UI: {uiCultureDisplay} ({uiCultureName})");
                 LogInfo("Base Dir: " + baseDirectory);
                 LogInfo("=====================================");
             }

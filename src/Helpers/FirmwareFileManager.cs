@@ -21,7 +21,7 @@ namespace cydetra.Helpers
         /// This single fixed directory under the system temp path is reused for every extraction
         /// and deleted by Cleanup.
         /// </summary>
-        private readonly string _staticTempExtractionPath; // A single path to reuse
+        private readonly string _tempExtractionPath; // A single path to reuse
 
         public string? SourceFirmwarePath { get; private set; } // Path to .img or .zip
         public string? FinalImagePath { get; private set; }   // Path to the .img to be flashed
@@ -32,7 +32,7 @@ namespace cydetra.Helpers
             _logger = logger;
             _fileDialogService = fileDialogService;
             // Use a predictable temp path name
-            _staticTempExtractionPath = Path.Combine(Path.GetTempPath(), "hwmgr_firmware_extraction_temp");
+            _tempExtractionPath = Path.Combine(Path.GetTempPath(), "hwmgr_firmware_extraction_temp");
         }
 
         /// <summary>
@@ -112,13 +112,13 @@ namespace cydetra.Helpers
                 // Cleanup runs before this. ExtractToDirectory without overwrite throws on files
                 // already present from an earlier extraction, so a failed cleanup shows up here as
                 // an extraction error.
-                Directory.CreateDirectory(_staticTempExtractionPath);
+                Directory.CreateDirectory(_tempExtractionPath);
                 // Use Task.Run for ZipFile.ExtractToDirectory as it's synchronous and can be blocking
-                await Task.Run(() => ZipFile.ExtractToDirectory(zipPath, _staticTempExtractionPath));
+                await Task.Run(() => ZipFile.ExtractToDirectory(zipPath, _tempExtractionPath));
 
                 // Only the archive root is searched. An image inside a subfolder counts as "no
                 // .img found".
-                var imgFiles = Directory.GetFiles(_staticTempExtractionPath, "*.img", SearchOption.TopDirectoryOnly);
+                var imgFiles = Directory.GetFiles(_tempExtractionPath, "*.img", SearchOption.TopDirectoryOnly);
                 // Exactly one image is required, so the choice is never ambiguous.
                 if (imgFiles.Length == 1)
                 {
@@ -146,11 +146,11 @@ namespace cydetra.Helpers
         /// </summary>
         public void Cleanup()
         {
-            if (Directory.Exists(_staticTempExtractionPath))
+            if (Directory.Exists(_tempExtractionPath))
             {
                 try
                 {
-                    Directory.Delete(_staticTempExtractionPath, true);
+                    Directory.Delete(_tempExtractionPath, true);
                 }
                 catch (Exception ex)
                 {

@@ -13,8 +13,7 @@ public class AvaloniaDialogService : IDialogService
     private INotificationManager? GetNotificationManager()
     {
         // Attempt to get the globally stored NotificationManager
-        INotificationManager? manager = cydetra.Views.MainWindow.GlobalNotificationManager;
-        return manager;
+        return MainWindow.GlobalNotificationManager;
     }
 
     public async Task ShowMessageAsync(string title, string message, bool isSuccess)
@@ -27,13 +26,13 @@ public class AvaloniaDialogService : IDialogService
             return;
         }
 
-        Avalonia.Controls.Notifications.NotificationType type = isSuccess ? 
-                            Avalonia.Controls.Notifications.NotificationType.Success : 
-                            Avalonia.Controls.Notifications.NotificationType.Error;
+        NotificationType type = isSuccess ? 
+                            NotificationType.Success : 
+                            NotificationType.Error;
         
         // Errors stay up 10 seconds, successes 5. The Warning check never matches, since only
         // Success or Error is chosen above.
-        TimeSpan expiration = type == Avalonia.Controls.Notifications.NotificationType.Error || type == Avalonia.Controls.Notifications.NotificationType.Warning ? 
+        TimeSpan expiration = type == NotificationType.Error || type == NotificationType.Warning ? 
                               TimeSpan.FromSeconds(10) : 
                               TimeSpan.FromSeconds(5);
         

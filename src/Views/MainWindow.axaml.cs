@@ -36,11 +36,11 @@ namespace cydetra.Views
             // keeps pages below it.
             ExtendClientAreaToDecorationsHint = true;
 
-            var global = this.FindControl<Avalonia.Controls.Notifications.WindowNotificationManager>("AppNotificationManager");
+            var notificationManager = this.FindControl<WindowNotificationManager>("AppNotificationManager");
 
-            if (global != null)
+            if (notificationManager != null)
             {
-                GlobalNotificationManager = global;
+                GlobalNotificationManager = notificationManager;
             }
         }
         

@@ -84,7 +84,7 @@ namespace cydetra
         /// <summary>
         /// Gets a value indicating whether this device has any network interfaces listed
         /// </summary>
-        public bool HasMultipleInterfaces => NetworkInterfaces.Any();
+        public bool HasNetworkInterfaces => NetworkInterfaces.Any();
         
         /// <summary>
         /// Gets network interfaces for display, organized to show response interface status

@@ -164,8 +164,8 @@ namespace cydetra.ViewModels
                 var ascii = Encoding.ASCII.GetString(image, at + key.Length, end - at - key.Length);
                 // A value that is not an integer, such as one with a trailing '\r', falls back to
                 // "unknown build" rather than throwing.
-                return long.TryParse(ascii, out var s)
-                    ? DateTimeOffset.FromUnixTimeSeconds(s).ToString("yyyy-MM-dd")
+                return long.TryParse(ascii, out var seconds)
+                    ? DateTimeOffset.FromUnixTimeSeconds(seconds).ToString("yyyy-MM-dd")
                     : "unknown build";
             }
             catch { return "unknown build"; }
